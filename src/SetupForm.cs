@@ -731,11 +731,11 @@ namespace TaldeNex.Setup
             };
             // Shortcuts are made through WScript.Shell with late binding. If it is unavailable, or
             // any step fails, no shortcut is made and the install still goes on.
-            Type type = Type.GetTypeFromProgID("WScript.Shell");
-            if (type == null) return;
             object shell = null;
             try
             {
+                Type type = Type.GetTypeFromProgID("WScript.Shell");
+                if (type == null) return;
                 shell = Activator.CreateInstance(type);
                 for (int i = 0; i < folders.Length; i++)
                 {
