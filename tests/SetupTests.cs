@@ -74,6 +74,7 @@ namespace TaldeNex.Setup.Tests
             string signed = Path.Combine(Path.GetTempPath(), "TaldeNex.AutoConnect.exe");
             SetupForm.WriteSignedResource("TALDENEX.Payload.AutoConnect.Exe", signed);
             MachineServiceInstaller.VerifyInstalledPayloadPublisher(signed);
+            File.Delete(signed);
 
             string unsigned = Path.GetTempFileName();
             File.Copy(Assembly.GetExecutingAssembly().Location, unsigned, true);
