@@ -13,7 +13,7 @@ namespace TaldeNex.Setup
 {
     internal sealed class SetupForm : Form
     {
-        private const string ProductVersion = "0.8.34";
+        private const string OperatorVersion = "0.8.34";
         private readonly Button operatorButton;
         private readonly Button customerButton;
         private readonly Button autoConnectButton;
@@ -252,7 +252,7 @@ namespace TaldeNex.Setup
             // not leave duplicates.
             DeleteShortcuts("TALDENEX 상담원.lnk", "TALDENEX 원격지원.lnk");
             CreateShortcuts("TALDENEX 상담원.lnk", executable, "MELVENO 원격지원 상담원 프로그램");
-            RegisterProduct("TaldeNexOperator", "MELVENO 원격지원 상담원", ProductVersion, root);
+            RegisterProduct("TaldeNexOperator", "MELVENO 원격지원 상담원", OperatorVersion, root);
             StartInstalledProgram(executable);
         }
 
