@@ -742,13 +742,13 @@ namespace TaldeNex.Setup
                     if (string.IsNullOrWhiteSpace(folders[i])) continue;
                     string shortcut = Path.Combine(folders[i], name);
                     object link = type.InvokeMember("CreateShortcut",
-                        System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { shortcut });
+                        BindingFlags.InvokeMethod, null, shell, new object[] { shortcut });
                     Type linkType = link.GetType();
-                    linkType.InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, link, new object[] { executable });
-                    linkType.InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, link, new object[] { Path.GetDirectoryName(executable) });
-                    linkType.InvokeMember("IconLocation", System.Reflection.BindingFlags.SetProperty, null, link, new object[] { executable + ",0" });
-                    linkType.InvokeMember("Description", System.Reflection.BindingFlags.SetProperty, null, link, new object[] { description });
-                    linkType.InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, link, null);
+                    linkType.InvokeMember("TargetPath", BindingFlags.SetProperty, null, link, new object[] { executable });
+                    linkType.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, link, new object[] { Path.GetDirectoryName(executable) });
+                    linkType.InvokeMember("IconLocation", BindingFlags.SetProperty, null, link, new object[] { executable + ",0" });
+                    linkType.InvokeMember("Description", BindingFlags.SetProperty, null, link, new object[] { description });
+                    linkType.InvokeMember("Save", BindingFlags.InvokeMethod, null, link, null);
                     // Each link COM object is released inside the loop. The shell object is
                     // released in the finally block.
                     if (Marshal.IsComObject(link)) Marshal.FinalReleaseComObject(link);
